@@ -11,9 +11,10 @@ namespace SXDWeiDuan
     public class VersionManager
     {
         private const string VERSION_CONFIG_FILE = "version_config.json";
-        private const string TEST_SWF_URL = "http://cdn-test.example/trunk/client/app/game.swf";
-        private const string VERSION_API_URL = "https://version.example/get_version_data.php";
-        private const string PROD_DOWNLOAD_URL_TEMPLATE = "https://cdn.example/load/{0}/game/app/game.swf";
+        // 服务器地址可由环境变量设置（默认为正式地址）
+        private static readonly string TEST_SWF_URL = Environment.GetEnvironmentVariable("SXD_TEST_SWF_URL") ?? "http://cdn-test.example/trunk/client/app/game.swf";
+        private static readonly string VERSION_API_URL = Environment.GetEnvironmentVariable("SXD_VERSION_API_URL") ?? "https://version.example/get_version_data.php";
+        private static readonly string PROD_DOWNLOAD_URL_TEMPLATE = Environment.GetEnvironmentVariable("SXD_DOWNLOAD_URL_TEMPLATE") ?? "https://cdn.example/load/{0}/game/app/game.swf";
         private const string SWF_FILE_PATH = @"SWF/game.swf";
 
         // 版本配置文件路径管理（用户目录优先，其次程序目录）

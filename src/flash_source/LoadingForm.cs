@@ -16,8 +16,8 @@ namespace SXDWeiDuan
 
         public LoadingForm(string message = "")
         {
-            InitializeComponent();
             baseText = string.IsNullOrEmpty(message) ? Lang.Get("loading_client") : message;
+            InitializeComponent();
             SetupAnimation();
         }
 

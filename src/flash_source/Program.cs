@@ -86,4 +86,35 @@ namespace SXDWeiDuan
         /// </summary>
         public static bool Contains(string key) => Resources.ContainsKey(key);
     }
+
+    /// <summary>
+    /// 程序入口
+    /// </summary>
+    public static class Program
+    {
+        [System.STAThread]
+        public static void Main()
+        {
+            Logger.InitializeLogging();
+            Application.EnableVisualStyles();
+
+            // 显示加载窗口，检查版本并更新SWF
+            var loadingForm = new LoadingForm(Lang.Get("loading_client"));
+            loadingForm.Show();
+            Application.DoEvents();
+
+            var versionManager = new VersionManager();
+            versionManager.OnProgressUpdate = message =>
+            {
+                loadingForm.UpdateMessage(message);
+                Application.DoEvents();
+            };
+            versionManager.CheckVersionAndUpdate();
+            loadingForm.Close();
+
+            // 运行主窗口
+            Application.Run(new MainForm());
+            versionManager.Dispose();
+        }
+    }
 }
