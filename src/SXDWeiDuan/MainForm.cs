@@ -46,7 +46,6 @@ namespace SXDWeiDuan
                     flashHost = new FlashAxHost { Dock = DockStyle.Fill };
                     this.Controls.Add(flashHost);
                     flashHost.BringToFront(); // 填充标题栏以下的区域
-                    flashHost.CreateControl();
                 }
                 Logger.Info($"{Lang.Get("log_swf_loading")}: {swfPath}", "FLASH");
                 flashHost.LoadMovie(swfPath);

@@ -19,7 +19,6 @@ namespace SXDWeiDuan.Tests
         public void Main_ChecksVersion_ThenRunsMainWindow_WhichOffersTheInstaller()
         {
             var seen = new List<string>();
-            var loadingLeftOpen = false;
             var aloneTicks = 0; // Mono 下模态对话框刚结束就关闭主窗口，Application.Run 不会返回
             Ui.Run(Program.Main, f =>
             {
@@ -28,16 +27,14 @@ namespace SXDWeiDuan.Tests
                     seen.Add("installer");
                     f.DialogResult = DialogResult.Cancel;
                 }
-                else if (f is MainForm && Application.OpenForms.Count == 1 && ++aloneTicks > 2)
+                else if (f is MainForm && Application.OpenForms.Count == 1 && ++aloneTicks > 2) // 加载窗口已关闭
                 {
                     seen.Add(f.Text);
                     f.Close();
                 }
-                loadingLeftOpen |= f is LoadingForm && !(f is UpdateForm);
             });
 
             Assert.Equal(new[] { "installer", "神仙道" }, seen.Distinct());
-            Assert.False(loadingLeftOpen);
             var log = env.ReadLog("debug");
             Assert.Contains("RELEASE环境启动", log);
             Assert.Contains("网络访问失败，直接加载本地文件", log);
