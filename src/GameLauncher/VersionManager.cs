@@ -271,6 +271,7 @@ namespace SXDWeiDuan
 
         private bool UpdateSwfFileSync(string version)
         {
+            var backedUp = false; // 只恢复本次更新所做的备份（旧备份可能早于当前文件）
             try
             {
                 Logger.Info("开始下载更新文件", "VERSION");
@@ -304,6 +305,7 @@ namespace SXDWeiDuan
                     {
                         var backupPath = swfPath + ".backup";
                         System.IO.File.Copy(swfPath, backupPath, true);
+                        backedUp = true;
                         Logger.Debug($"原文件已备份到: {backupPath}", "VERSION");
                     }
 
@@ -331,7 +333,7 @@ namespace SXDWeiDuan
                         "ShenXianDaoWeiDuan", "SWF");
                     var swfPath = Path.Combine(swfDir, "game.swf");
                     var backupPath = swfPath + ".backup";
-                    if (System.IO.File.Exists(backupPath))
+                    if (backedUp && System.IO.File.Exists(backupPath))
                     {
                         System.IO.File.Copy(backupPath, swfPath, true);
                         Logger.Debug("已从备份恢复原文件", "VERSION");

@@ -93,6 +93,17 @@ namespace SXDWeiDuan
                         }
                     }
                 }
+
+                // 原始COM对象没有托管事件：通过连接点注册 _IShockwaveFlashEvents 的 FSCommand(150) 和 ExternalInterface.call 发出的 FlashCall(197)
+                var flashEvents = new Guid("d27cdb6d-ae6d-11cf-96b8-444553540000");
+                ComEventsHelper.Combine(flashObj, flashEvents, 150, new Action<string, string>(FlashExternalInterface.Instance.fscommand));
+                ComEventsHelper.Combine(flashObj, flashEvents, 197, new Action<string>(request =>
+                {
+                    // 请求格式: <invoke name="openURL" returntype="xml"><arguments><string>URL</string></arguments></invoke>
+                    var invoke = System.Xml.Linq.XElement.Parse(request);
+                    FlashExternalInterface.Instance.call((string)invoke.Attribute("name"), (string)invoke.Element("arguments")?.Element("string"));
+                }));
+                LogMessage("成功注册FSCommand和FlashCall事件处理器");
             }
             catch (Exception ex)
             {

@@ -75,14 +75,34 @@ namespace SXDWeiDuan.Tests
         }
 
         [Fact]
-        public void FailedDownload_RestoresBackup_KeepsVersion_AndGoesOn()
+        public void FailedUpdate_KeepsCurrentFileAndVersion_RestoringOnlyThisUpdatesBackup()
         {
-            GivenLocal("1.0", "BROKEN", backup: "OLD");
+            // 下载失败：上次更新留下的旧备份不能覆盖当前文件
+            GivenLocal("1.0", "CURRENT", backup: "OLDER");
             using (new VersionServer(env.Port) { Files = { ["/get_version_data.php"] = Answer("2.0") } })
             {
                 Assert.True(Run(m => m.CheckVersionAndUpdate()));
             }
-            Assert.Equal("OLD", File.ReadAllText(swfPath));
+            Assert.Equal("CURRENT", File.ReadAllText(swfPath));
+            Assert.Equal("1.0", LocalVersion());
+            Assert.DoesNotContain("已恢复原文件", progress);
+
+            // 保存失败（文件被占用）：从本次所做的备份恢复
+            FileStream? busy = null;
+            using (new VersionServer(env.Port) { Files = { ["/get_version_data.php"] = Answer("2.0"), ["/load/2.0/game/app/game.swf"] = "NEW" } })
+            {
+                Assert.True(Run(m =>
+                {
+                    m.OnProgressUpdate += message =>
+                    {
+                        if (message == "下载完成，正在保存文件...") busy = new FileStream(swfPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+                        if (message == "更新失败，正在恢复...") busy!.Dispose();
+                    };
+                    return m.CheckVersionAndUpdate();
+                }));
+            }
+            Assert.Equal("CURRENT", File.ReadAllText(swfPath));
+            Assert.Equal("CURRENT", File.ReadAllText(swfPath + ".backup"));
             Assert.Equal("1.0", LocalVersion());
             Assert.Contains("已恢复原文件", progress);
         }
