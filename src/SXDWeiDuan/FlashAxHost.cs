@@ -103,7 +103,6 @@ namespace SXDWeiDuan
                     var invoke = System.Xml.Linq.XElement.Parse(request);
                     FlashExternalInterface.Instance.call((string)invoke.Attribute("name"), (string)invoke.Element("arguments")?.Element("string"));
                 }));
-                LogMessage("成功注册FSCommand和FlashCall事件处理器");
             }
             catch (Exception ex)
             {
