@@ -141,7 +141,7 @@ namespace SXDWeiDuan
         }
 
         /// <summary>
-        /// 重写WndProc来监听Flash发送的Windows消息 - 简化版本
+        /// 重写WndProc来监听Flash发送的Windows消息
         /// </summary>
         protected override void WndProc(ref Message m)
         {

@@ -78,7 +78,7 @@ namespace SXDWeiDuan
                     return LoadTestEnvironmentSwf();
                 }
 
-                // 版本比对分支 - 🆕 添加字符串清理以确保准确比较
+                // 版本比对分支 - 清理字符串以确保准确比较
                 var cleanLocalVersion = currentVersion?.Trim() ?? "";
                 var cleanRemoteVersion = remoteVersion?.Trim() ?? "";
                 Logger.Info($"DEBUG模式版本比对 - 本地版本: '{cleanLocalVersion}' (长度: {cleanLocalVersion.Length}), 远程版本: '{cleanRemoteVersion}' (长度: {cleanRemoteVersion.Length})", "VERSION");
@@ -163,7 +163,7 @@ namespace SXDWeiDuan
                     return true;
                 }
 
-                // 版本比对分支 - 🆕 添加字符串清理以确保准确比较
+                // 版本比对分支 - 清理字符串以确保准确比较
                 var cleanLocalVersion = currentVersion?.Trim() ?? "";
                 var cleanRemoteVersion = remoteVersion?.Trim() ?? "";
                 Logger.Info($"版本比对 - 本地版本: '{cleanLocalVersion}' (长度: {cleanLocalVersion.Length}), 远程版本: '{cleanRemoteVersion}' (长度: {cleanRemoteVersion.Length})", "VERSION");
