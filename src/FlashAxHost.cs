@@ -323,7 +323,6 @@ namespace SXDWeiDuan
                 try
                 {
                     // 注册当前实例为可以接收Flash调用的COM对象
-                    var handle = Guid.NewGuid();
                     System.Runtime.InteropServices.Marshal.GetComInterfaceForObject(this, typeof(FlashAxHost));
                     LogMessage("成功注册FlashAxHost为COM客户端");
                 }
@@ -500,7 +499,7 @@ namespace SXDWeiDuan
                 try
                 {
                     var external = FlashExternalInterface.Instance;
-                    var comObj = Marshal.GetComInterfaceForObject(external, typeof(FlashExternalInterface));
+                    Marshal.GetComInterfaceForObject(external, typeof(FlashExternalInterface));
                     flashObj.GetType().InvokeMember("SetVariable",
                         BindingFlags.InvokeMethod, null, flashObj, new object[] { "external", external });
                     LogMessage("[SetupGlobalExternalInterface] 成功设置external变量");

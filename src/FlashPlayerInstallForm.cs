@@ -178,7 +178,7 @@ namespace SXDWeiDuan
                         Verb = "runas" // 请求管理员权限
                     };
 
-                    var process = Process.Start(processInfo);
+                    Process.Start(processInfo);
                     
                     progressLabel.Text = "Flash Player 安装程序已启动，请按照向导完成安装...";
                     
